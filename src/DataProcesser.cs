@@ -282,8 +282,8 @@ namespace DSP
             #region C6   FV  get AOD  ExtAerosol    FV C6_wavelet
 
             // Must follow C2, C4 and C5, since it takes rMax, the cloud base and totalABPr.
-            // ExtTotal is filled only for ExtMethod.Fernald; for other methods it stays all zero,
-            // and C7 to C9 then work on zeros.
+            // ExtTotal is filled for ExtMethod.Fernald and ExtMethod.SaturationTest; for other
+            // methods it stays all zero, and C7 to C9 then work on zeros.
             C6(extMethod, totalABPr, processResult.rMax, resolution, temperature, pressure,
                 altitude, anglePitch, param.S1,
                 out processResult.AOD, processResult.Cloudbase,
@@ -993,8 +993,8 @@ namespace DSP
             //统一求消光系数
             
             AOD = float.NaN;
-            // Only Fernald fills extAerosol, extTotal and AOD; SaturationTest and any other value
-            // leave them unchanged, with AOD NaN.
+            // Fernald (F) and SaturationTest (FH) fill extAerosol, extTotal and AOD; any other
+            // value leaves them unchanged, with AOD NaN.
             switch (extMethod)
             {
                 case ExtMethod.Fernald:
@@ -1006,6 +1006,8 @@ namespace DSP
                     }
                 case ExtMethod.SaturationTest:
                     {
+                        FH(totalABPr, resolution, rMax, temperature, pressure, altitude, pitch, S1,
+                            out AOD, extAerosol, extTotal);
                         break;
                     }
                 default:
