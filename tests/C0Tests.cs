@@ -49,10 +49,11 @@ namespace DSP.Tests
         [Fact]
         public void DiagnosticModeKeepsRawCountsSnrAndDerivative()
         {
-            Profile.Build(out int[] chA, out _);
+            Profile.Build(out int[] chA, out int[] chB);
             var r = Profile.Run(dignostic: true);
 
             Assert.Equal(chA.Select(c => (float)c), r.CHARAW);
+            Assert.Equal(chB.Select(c => (float)c), r.CHBRAW);
             Assert.Equal(0f, r.CHASNR[5]);
             int end = Enumerable.Range(6, Profile.Length - 6).First(i => r.CHASNR[i] <= 0.5f || float.IsNaN(r.CHASNR[i]));
             Assert.Equal((end + 1) * 15f, r.rMax);
