@@ -618,7 +618,7 @@ namespace DSP
                 float D_lnPr = 0;
                 float D_lnPr_Reg = 0;
                 float CoVar = 0;
-                for (int i = 0; i < len_lin - len_start - 1; i++)
+                for (int i = 0; i < len_lin - len_start; i++)
                 {
                     D_lnPr += (lnPr[i] - mean_lnPr) * (lnPr[i] - mean_lnPr);
                     D_lnPr_Reg += (incline * dist[i] + interc - mean_lnPr_reg) * (incline * dist[i] + interc - mean_lnPr_reg);
@@ -1298,11 +1298,11 @@ namespace DSP
                 // Inward step, with X the signal, Sm = F_Const1 and T = exp((S1 − Sm)(βm[i−1] +
                 // βm[i])·Δr): σa[i−1] = X[i−1]·T / (X[i] / (σa[i] + S1·σm[i]/Sm) + (X[i] +
                 // X[i−1]·T)·Δr) − S1·σm[i−1]/Sm. Each result depends on the one before it.
-                Result = (S1 - F_Const1) * (sigma3[i - 1] + sigma3[i]) * resolution;
                 re = (i + 1) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i], out sigma3[i]);
                 re = i * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i - 1], out sigma3[i - 1]);
+                Result = (S1 - F_Const1) * (sigma3[i - 1] + sigma3[i]) * resolution;
                 ExtAerosol[i - 1] = totalABPr[i - 1] * (float)Math.Exp(Result) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) +
                     (totalABPr[i] + totalABPr[i - 1] * (float)Math.Exp(Result)) * resolution) - S1 * sigma1[i - 1] / F_Const1;
 
@@ -1319,7 +1319,7 @@ namespace DSP
                 Result = (S1 - F_Const1) * (sigma3[i + 1] + sigma3[i]) * resolution;
                 re = (i + 1) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i], out sigma3[i]);
-                re = i * resolution;
+                re = (i + 2) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i + 1], out sigma3[i + 1]);
                 ExtAerosol[i + 1] = totalABPr[i + 1] * (float)Math.Exp(-1d * Result) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) -
                     (totalABPr[i] + totalABPr[i + 1] * (float)Math.Exp(-1d * Result)) * resolution) - S1 * sigma1[i + 1] / F_Const1;
@@ -1527,9 +1527,8 @@ namespace DSP
                 interpolatedAfterPulseA = new float[allLen];
                 interpolatedAfterPulseB = new float[allLen];
 
-                // Only indices 1 to allLen − 2 are filled; index 0 and the last index keep the
-                // default 0 for both overlap and afterpulse.
-                for (int i = 1; i < allLen - 1; i++)
+                // Every index is filled, from bin 0 to the last bin at 30000 m.
+                for (int i = 0; i < allLen; i++)
                 {
                     interpolatedOverlapA[i] = 1.0f;
                     interpolatedOverlapB[i] = 1.0f;
