@@ -85,14 +85,9 @@ namespace DSP
         /// <param name="freqNo"></param>
         public static void C0_0(int[] ChA, int[] ChB, int freqNo,float resolution)
         {
-            float[] _overlap0temp = new float[ChA.Length];
-            float[] _overlap1temp = new float[ChA.Length];
-            float[] ChA_Corr = new float[ChA.Length];
-            float[] ChB_Corr = new float[ChA.Length];
             float a = 20.0f;
             for (int i = 0; i < ChA.Length; i++)
             {
-                _overlap0temp[i] = (float)(ChA[i] / freqNo / resolution * 1.5 * Math.Pow(10, 8));
                 // Corrects each count in place as n / (1 − 3·n / freqNo / resolution), where 3 =
                 // 0.15·a. For example, n = 100, freqNo = 1000 and resolution = 15 give 100 / 0.98
                 // = 102.04, stored as 102 after truncation. The correction only holds while 3·n /
@@ -102,7 +97,6 @@ namespace DSP
 
             for (int i = 0; i < ChB.Length; i++)
             {
-                ChA_Corr[i] = (float)(ChB[i] / freqNo / resolution * 1.5 * Math.Pow(10, 8));
                 // Same in-place correction for channel B; callers see both arrays changed after
                 // the call.
                 ChB[i] = (int)((ChB[i]) / (1 - 0.15f * a * ChB[i] / freqNo / resolution));//减去消除量以后重新赋值
@@ -150,15 +144,11 @@ namespace DSP
             int len_ChA = ChA.Length;
             float[] APr = new float[len_ChA];
             float[] BPr = new float[len_ChA];
-            float[] DPR = new float[len_ChA];
-            float[] APrFinal = new float[len_ChA];
-            float[] BPrFinal = new float[len_ChA];
             float[] totalABPr = new float[len_ChA];
             float[] ExtTotal = new float[len_ChA];
 
             float[] APr2 = new float[len_ChA];
             float[] BPr2 = new float[len_ChA];
-            float[] LnPr2 = new float[len_ChA];
 
             #region 得到订正后的overlap和afterpulse
 
@@ -405,15 +395,13 @@ namespace DSP
             // rMax stays NaN unless some bin at or beyond 100 m falls to the threshold; only the
             // first such bin sets it.
             rMax = float.NaN;
-            float sqrtFreqNo = (float)Math.Sqrt(freqNo);
             // Starts at bin (int)(100 / resolution), for example bin 6 at 15 m, skipping the near
             // range.
             for (int i = (int)(100 / resolution); i < A1.Length; i++)
             {
-                // log10 of the signal-to-noise ratio; a ratio of 3 gives 0.477. The channel B
-                // value is computed, but the test below reads channel A only.
-                float CNRCHA = (float)(Math.Log10(Math.Abs(A1[i] / ANoise2)));
-                float CNRCHB = (float)(Math.Log10(Math.Abs(B1[i] / BNoise2)));//计算脉冲信噪比
+                // log10 of channel A's signal-to-noise ratio; a ratio of 3 gives 0.477. Channel B
+                // is not checked.
+                float CNRCHA = (float)(Math.Log10(Math.Abs(A1[i] / ANoise2)));//计算脉冲信噪比
 
                 // A NaN ratio, as from 0 / 0, also ends the usable range. rMax is then (i +
                 // 1)·resolution, the far edge of bin i.
@@ -444,7 +432,6 @@ namespace DSP
             // Same rule as C2, but it also writes the per-bin SNR into SNRCHA and SNRCHB from the
             // start bin on; entries before it are left unchanged.
             rMax = float.NaN;
-            float sqrtFreqNo = (float)Math.Sqrt(freqNo);
             for (int i = (int)(100 / resolution); i < A1.Length; i++)
             {
                 // SNR in decibels, 20·log10 of the signed ratio. A negative residual yields NaN,
@@ -573,13 +560,6 @@ namespace DSP
                 // Straight-line fit of ln(signal) against distance; incline is the slope per unit
                 // distance and interc the value at zero distance.
                 H_Slop.polyfit(dist, lnPr, ref interc, ref incline);
-                ///求相关性
-                float[] yres = new float[len_lin - len_start];
-                for (int i = 0; i < len_lin - len_start; i++)
-                {
-                    yres[i] = incline * dist[i] + interc;
-                }
-
                 ////执行斜率法计算所有结果值
                 extSlopeParams[3] = (incline * dist[len_lin - len_start - 1] + interc);
                 // Slots 1 and 3 hold the fitted ln(signal) at the first and last distance.
@@ -654,9 +634,6 @@ namespace DSP
                                 float[] CloudBase, float[] totalPRDerivative, bool dignostic)
         {
             double[] Total_pr = new double[APr.Length];
-            double[] rng_c = new double[APr.Length];
-
-            float sin_pitch = (float)Math.Sin(r_const * AnglePitch);//角度转化
 
             for (int i = 0; i < Total_pr.Length; i++)
             {
@@ -687,22 +664,18 @@ namespace DSP
             PBL[0] = float.NaN;
             PBL[1] = float.NaN;
 
-            double[] FilterResult51 = new double[ABPR.Length];
             double[] FilterResult_dif1 = new double[ABPR.Length];
             double[] Derivative_Pr = new double[ABPR.Length];
             double[] output = new double[ABPR.Length];
 
             float sin_pitch = (float)Math.Sin(r_const * AnglePitch);//角度转化
 
-            SavitzkyGolay myFilter3 = new SavitzkyGolay(51, 0, 4);
-            myFilter3.Apply(ABPR, FilterResult51);
-
             // 51-point quartic smoothing (derivative order 0) of the total signal.
-            SavitzkyGolay myFilter11 = new Altaxo.Calc.Regression.SavitzkyGolay(51, 0, 4);
+            SavitzkyGolay myFilter11 = new SavitzkyGolay(51, 0, 4);
             myFilter11.Apply(ABPR, FilterResult_dif1);
 
             // 21-point quadratic first derivative of the smoothed signal, per bin.
-            SavitzkyGolay myFilter4 = new Altaxo.Calc.Regression.SavitzkyGolay(21, 1, 2);
+            SavitzkyGolay myFilter4 = new SavitzkyGolay(21, 1, 2);
             myFilter4.Apply(FilterResult_dif1, Derivative_Pr);
 
             for (int j = 0; j < Derivative_Pr.Length; j++)
@@ -735,20 +708,18 @@ namespace DSP
             for (int k = 0; k < 2; k++)
             {
                 if (tmp != -1)
-                    if (k < 2)
-                        ZeroFromCenterPoint(output, tmp, 12, 12);
+                    ZeroFromCenterPoint(output, tmp, 12, 12);
                 double minest = Double.MaxValue;
                 for (int i = 0; i < output.Length; i++)
                 {
-                    if (k < 2)
-                        if (output[i] < minest)
-                        {
-                            tmp = i;
-                            minest = output[i];
-                        }
+                    if (output[i] < minest)
+                    {
+                        tmp = i;
+                        minest = output[i];
+                    }
                 }
                 //判断临界点一致性
-                if (k < 2 && minest != 0 && GetArrayConsistent(output, tmp, 3, 3, 0.0, false))
+                if (minest != 0 && GetArrayConsistent(output, tmp, 3, 3, 0.0, false))
                     PBL[k] = (float)(tmp * resolution * sin_pitch);
 
             }
@@ -1457,7 +1428,7 @@ namespace DSP
                     if (i - 1 >= len_reg)
                         sigmaP += ExtAerosol[i - 1];
                 }
-                sigmaP_reg = (float)sigmaP / (len_str - len_reg);
+                sigmaP_reg = sigmaP / (len_str - len_reg);
                 // Relative difference of the far-end value from sigmaP_reg.
                 D_sigmaP = (ExtAerosol[len_str] - sigmaP_reg) / (sigmaP_reg);
 
