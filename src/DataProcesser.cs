@@ -37,7 +37,7 @@ namespace DSP
         /// Scale factor applied by C3 to both range-corrected channels, so APr, BPr and every
         /// product derived from them carry this factor of 10000.
         /// </summary>
-        private static float _m = 10000;//C2,C3用
+        private static float _prScale = 10000;//C2,C3用
         /// <summary>
         /// Set once in the static constructor: C61 uses C61_Const0 and C61_Const1 for the molecular
         /// model, r_const converts degrees to radians throughout, and F_Const1 enters every Fernald
@@ -466,17 +466,17 @@ namespace DSP
                                             float cr, int freqNo,
                                             float laserEnergy, float[] APr, float[] BPr, float[] DPR)
         {
-            float Rmerce = 0;
+            float range = 0;
             // Normalisation for shot count, pulse energy and resolution; at 15 m it reduces to
             // freqNo·laserEnergy·100.
             float Cp = freqNo * laserEnergy * 100 * resolution / 15;
             for (int i = 0; i < A1.Length; i++)
             {
-                Rmerce = (i + 1) * resolution;//距离
+                range = (i + 1) * resolution;//距离
                 // Range-squared correction. For A1 = 50 at bin 9 with 15 m bins, R = 150; with
                 // freqNo 1000 and energy 1 this gives 50·22500 / 100000 · 10000 = 112500.
-                APr[i] = A1[i] * Rmerce * Rmerce / Cp * _m;
-                BPr[i] = B1[i] * Rmerce * Rmerce * cr / Cp * _m;
+                APr[i] = A1[i] * range * range / Cp * _prScale;
+                BPr[i] = B1[i] * range * range * cr / Cp * _prScale;
                 // BPr already includes the channel ratio cr, so DPR compares the weighted
                 // channels. A zero APr gives 0 instead of a division by zero.
                 DPR[i] = APr[i] == 0 ? 0 : BPr[i] / APr[i];
@@ -569,15 +569,15 @@ namespace DSP
                 // 3000 m and an rCom of 2250.
                 float rCom = (dist[0] + dist[len_lin - len_start - 1]) / (2);
                 float sigma1 = 0;
-                float sigam3 = 0;
-                float airMoleculeExt = 0f;
-                float airMoleculeExtAfterIncrement = 0f;
+                float sigma3 = 0;
+                float nextSigma1 = 0f;
+                float nextSigma3 = 0f;
                 // Molecular extinction at rCom and one bin further, for the correction term below.
-                C61(temperature, pitch, pressure, altitude, rCom, out sigma1, out sigam3);
-                C61(temperature, pitch, pressure, altitude, rCom + resolution, out airMoleculeExt, out airMoleculeExtAfterIncrement);
+                C61(temperature, pitch, pressure, altitude, rCom, out sigma1, out sigma3);
+                C61(temperature, pitch, pressure, altitude, rCom + resolution, out nextSigma1, out nextSigma3);
                 // Half the relative change of molecular extinction across one bin, added back to
                 // the slope-method result.
-                float K_correct = 1 / sigma1 * (airMoleculeExt - sigma1) / resolution / 2;
+                float K_correct = 1 / sigma1 * (nextSigma1 - sigma1) / resolution / 2;
                 // In a range-corrected return the log slope is about minus twice the extinction,
                 // so −incline/2 minus the molecular part estimates the aerosol extinction. The
                 // factor 1000 rescales it to per kilometre when distances are in metres.
@@ -664,19 +664,19 @@ namespace DSP
             PBL[0] = float.NaN;
             PBL[1] = float.NaN;
 
-            double[] FilterResult_dif1 = new double[ABPR.Length];
+            double[] smoothed = new double[ABPR.Length];
             double[] Derivative_Pr = new double[ABPR.Length];
             double[] output = new double[ABPR.Length];
 
             float sin_pitch = (float)Math.Sin(r_const * AnglePitch);//角度转化
 
             // 51-point quartic smoothing (derivative order 0) of the total signal.
-            SavitzkyGolay myFilter11 = new SavitzkyGolay(51, 0, 4);
-            myFilter11.Apply(ABPR, FilterResult_dif1);
+            SavitzkyGolay smoother = new SavitzkyGolay(51, 0, 4);
+            smoother.Apply(ABPR, smoothed);
 
             // 21-point quadratic first derivative of the smoothed signal, per bin.
-            SavitzkyGolay myFilter4 = new SavitzkyGolay(21, 1, 2);
-            myFilter4.Apply(FilterResult_dif1, Derivative_Pr);
+            SavitzkyGolay differentiator = new SavitzkyGolay(21, 1, 2);
+            differentiator.Apply(smoothed, Derivative_Pr);
 
             for (int j = 0; j < Derivative_Pr.Length; j++)
             {
@@ -699,28 +699,28 @@ namespace DSP
                     output[k] = Derivative_Pr[k];
             }
             // 求边界层第二个点   
-            int tmp = -1;
+            int pick = -1;
             // Two passes, each finding the most negative derivative; from the second pass on, the
             // ±12 bins around the previous pick are zeroed first. A pick counts only if the
             // minimum is non-zero and it and the 3 bins either side are all negative; its height
-            // is bin·resolution·sin(pitch). A rejected pick still sets tmp, so the next pass skips
+            // is bin·resolution·sin(pitch). A rejected pick still sets pick, so the next pass skips
             // its neighbourhood.
             for (int k = 0; k < 2; k++)
             {
-                if (tmp != -1)
-                    ZeroFromCenterPoint(output, tmp, 12, 12);
-                double minest = Double.MaxValue;
+                if (pick != -1)
+                    ZeroFromCenterPoint(output, pick, 12, 12);
+                double smallest = Double.MaxValue;
                 for (int i = 0; i < output.Length; i++)
                 {
-                    if (output[i] < minest)
+                    if (output[i] < smallest)
                     {
-                        tmp = i;
-                        minest = output[i];
+                        pick = i;
+                        smallest = output[i];
                     }
                 }
                 //判断临界点一致性
-                if (minest != 0 && GetArrayConsistent(output, tmp, 3, 3, 0.0, false))
-                    PBL[k] = (float)(tmp * resolution * sin_pitch);
+                if (smallest != 0 && GetArrayConsistent(output, pick, 3, 3, 0.0, false))
+                    PBL[k] = (float)(pick * resolution * sin_pitch);
 
             }
             //排序，第一个值不大于第二个值
@@ -764,7 +764,7 @@ namespace DSP
             CloudBase[2] = 0;
             CloudBase[3] = 0;
 
-            double[] FilterResult5 = new double[ABPR.Length];
+            double[] smoothed = new double[ABPR.Length];
             double[] FilterResult_diff = new double[ABPR.Length];
             double[] Derivative = new double[ABPR.Length];
 
@@ -772,11 +772,11 @@ namespace DSP
 
             // 21-point quartic smoothing, then a 21-point quadratic first derivative, divided by
             // resolution below.
-            SavitzkyGolay myFilter6 = new SavitzkyGolay(21, 0, 4);
-            myFilter6.Apply(ABPR, FilterResult5);
+            SavitzkyGolay smoother = new SavitzkyGolay(21, 0, 4);
+            smoother.Apply(ABPR, smoothed);
 
-            SavitzkyGolay myFilter8 = new SavitzkyGolay(21, 1, 2);
-            myFilter8.Apply(FilterResult5, FilterResult_diff);
+            SavitzkyGolay differentiator = new SavitzkyGolay(21, 1, 2);
+            differentiator.Apply(smoothed, FilterResult_diff);
 
 
             for (int i = 0; i < FilterResult_diff.Length; i++)
@@ -798,28 +798,28 @@ namespace DSP
 
             #region
 
-            int tmp = -1;
+            int pick = -1;
             // Four passes, each taking the largest remaining derivative from index 30 on, after
             // zeroing ±4 bins around the previous pick.
             for (int k = 0; k < 4; k++)
             {
-                if (tmp != -1)
-                    ZeroFromCenterPoint(Derivative, tmp, 4, 4);
+                if (pick != -1)
+                    ZeroFromCenterPoint(Derivative, pick, 4, 4);
                 // Starting at MinValue means some index is always picked. When every entry is 0,
                 // index 30 wins and the consistency test rejects it.
-                double minest = double.MinValue;
+                double largest = double.MinValue;
                 for (int i = 30; i < Derivative.Length; i++)
                 {
-                    if (Derivative[i] > minest)
+                    if (Derivative[i] > largest)
                     {
-                        tmp = i;
-                        minest = Derivative[i];
+                        pick = i;
+                        largest = Derivative[i];
                     }
                 }
                 // A pick is accepted only if the signal is positive from the pick to 7 bins beyond
                 // and the derivative is positive within 4 bins either side.
-                if (GetArrayConsistent(ABPR, tmp, 0, 7, 0.0, true) && GetArrayConsistent(Derivative, tmp, 4, 4, 0.0, true))
-                    CloudBase[k] = (float)(tmp * resolution * sin_pitch);
+                if (GetArrayConsistent(ABPR, pick, 0, 7, 0.0, true) && GetArrayConsistent(Derivative, pick, 4, 4, 0.0, true))
+                    CloudBase[k] = (float)(pick * resolution * sin_pitch);
 
             }
 
@@ -1049,16 +1049,16 @@ namespace DSP
         public static void C7(float theta1, float theta2, float[] extTotal, float[] dpr, float[] extDust
             , float[] extSpherical)
         {
-            float svs = 0;
+            float dustShare = 0;
             for (int i = 0; i < extTotal.Length; i++)
             {
-                // svs is the dust share: 0 when dpr equals theta2 and 1 when it equals theta1. For
-                // example, theta1 0.3, theta2 0.05 and dpr 0.2 give 0.15·1.3 / 1.2 / 0.25 = 0.65.
+                // dustShare is 0 when dpr equals theta2 and 1 when it equals theta1. For example,
+                // theta1 0.3, theta2 0.05 and dpr 0.2 give 0.15·1.3 / 1.2 / 0.25 = 0.65.
                 // It is not clamped, so dpr outside that range gives shares below 0 or above 1,
                 // and equal thetas divide by zero.
-                svs = (dpr[i] - theta2) * (1 + theta1) / (1 + dpr[i]) / (theta1 - theta2);
-                extSpherical[i] = (1 - svs) * extTotal[i];//球面粒子
-                extDust[i] = svs * extTotal[i];//非球沙尘
+                dustShare = (dpr[i] - theta2) * (1 + theta1) / (1 + dpr[i]) / (theta1 - theta2);
+                extSpherical[i] = (1 - dustShare) * extTotal[i];//球面粒子
+                extDust[i] = dustShare * extTotal[i];//非球沙尘
             }
         }
         #endregion
@@ -1134,38 +1134,37 @@ namespace DSP
             rMax = 15000;
             int len_lin = (int)(rMax / resolution) - 1;//派高
             int len_start = 299; //帘低
-            float[] ext = new float[len_lin - len_start];
-            float[] lnpr = new float[len_lin - len_start];
+            float[] lnPr = new float[len_lin - len_start];
+            float[] dist = new float[len_lin - len_start];
             for (int i = len_start; i < len_lin; i++)
             {
                 // The absolute value is written back into the caller's array, so FV and C0 see
                 // these bins as non-negative afterwards.
                 totalABPr[i] = Math.Abs(totalABPr[i]);//取绝对值
-                ext[i - len_start] = (float)Math.Log(totalABPr[i]);
-                lnpr[i - len_start] = (i + 1) * resolution;
+                lnPr[i - len_start] = (float)Math.Log(totalABPr[i]);
+                dist[i - len_start] = (i + 1) * resolution;
             }
 
-            float p1, p2, p3, p4;
+            float sigma1, sigma3, rCom, rNext;
             float intercept = 0f, incline = 0f;
-            // Fit of ln(signal) against range; the array named ext holds the logarithms and lnpr
-            // holds the ranges.
-            H_Slop.polyfit(lnpr, ext, ref intercept, ref incline);//3.3.1
+            // Fit of ln(signal) against range.
+            H_Slop.polyfit(dist, lnPr, ref intercept, ref incline);//3.3.1
 
-            // Integer division picks the midpoint bin: (299 + 999 + 1) / 2 = 649, so at 15 m p3 =
-            // 9735 and p4 = 9750.
-            p3 = (len_start + len_lin + 1) / 2 * resolution;
-            p4 = ((len_start + len_lin + 1) / 2 + 1) * resolution;
+            // Integer division picks the midpoint bin: (299 + 999 + 1) / 2 = 649, so at 15 m rCom =
+            // 9735 and rNext = 9750.
+            rCom = (len_start + len_lin + 1) / 2 * resolution;
+            rNext = ((len_start + len_lin + 1) / 2 + 1) * resolution;
 
-            p1 = 0f;
-            p2 = 0f;
-            float atmosExt1 = 0f;
-            float atmosExt2 = 0f;
-            C61(temperature, pitch, pressure, altitude, p3, out p1, out p2);
-            C61(temperature, pitch, pressure, altitude, p4, out atmosExt1, out atmosExt2);
+            sigma1 = 0f;
+            sigma3 = 0f;
+            float nextSigma1 = 0f;
+            float nextSigma3 = 0f;
+            C61(temperature, pitch, pressure, altitude, rCom, out sigma1, out sigma3);
+            C61(temperature, pitch, pressure, altitude, rNext, out nextSigma1, out nextSigma3);
             // Same slope-method estimate as C_slop but without the factor 1000. It gives the
             // far-range aerosol extinction that starts FV.
-            float k_correct = 1 / p1 * (atmosExt1 - p1) / resolution / 2;
-            F_Const0 = (-incline / 2 - p1 + k_correct);
+            float k_correct = 1 / sigma1 * (nextSigma1 - sigma1) / resolution / 2;
+            F_Const0 = (-incline / 2 - sigma1 + k_correct);
         }
 
         /// <summary>
@@ -1204,14 +1203,14 @@ namespace DSP
                                                float[] ExtAerosol, float[] extTotal)
         {
 
-            // Ct tracks the smallest signal-to-molecular ratio found, and Lread is the reference
+            // Ct tracks the smallest signal-to-molecular ratio found, and refBin is the reference
             // bin where the inversion starts.
             float Ct = float.MaxValue;
             AOD = 0.0f;
             float[] sigma1 = new float[totalABPr.Length];
             float[] sigma3 = new float[totalABPr.Length];
             float re;
-            int Lread = -1;
+            int refBin = -1;
 
             // A NaN rMax returns AOD 0 and leaves both arrays unchanged.
             if (float.IsNaN(rMax))
@@ -1219,7 +1218,7 @@ namespace DSP
 
             #region 调用反演底层查找斜率法
 
-            //调用反演底层查找斜率法，将返回值，写入ExtAerosol[Lread]，作为反演起始点
+            //调用反演底层查找斜率法，将返回值，写入ExtAerosol[refBin]，作为反演起始点
             float extAerosolSlope0 = 0;
             // Reference extinction for the starting bin, from a far-range slope fit. This call
             // also makes totalABPr non-negative over its fit range.
@@ -1227,9 +1226,9 @@ namespace DSP
             #endregion
 
             int len_lin = (int)(rMax / resolution);
-            double Result = 0.0;
+            double exponent = 0.0;
 
-            float[] p_temp = new float[totalABPr.Length];
+            float[] ratio = new float[totalABPr.Length];
 
             // Molecular extinction and backscatter per bin from bin 20 on. The ratio of signal to
             // molecular backscatter is lowest where the return looks most molecular.
@@ -1237,19 +1236,19 @@ namespace DSP
             {
                 re = (i + 1) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i], out sigma3[i]);
-                p_temp[i] = totalABPr[i] / sigma3[i];
+                ratio[i] = totalABPr[i] / sigma3[i];
             }
 
             if (len_lin > 50)
             {
-                // Lread is one bin before the smallest ratio among bins 50 to len_lin − 1; for
+                // refBin is one bin before the smallest ratio among bins 50 to len_lin − 1; for
                 // example, rMax 3000 at 15 m searches bins 50 to 199.
                 for (int i = 50; i < len_lin; i++)//count是为了排除刚发射激光的区域能量误差对计算结果造成的影响
                 {
-                    if (p_temp[i] < Ct)
+                    if (ratio[i] < Ct)
                     {
-                        Ct = p_temp[i];
-                        Lread = i - 1;
+                        Ct = ratio[i];
+                        refBin = i - 1;
                     }
                 }
             }
@@ -1257,14 +1256,14 @@ namespace DSP
             {
                 // With 50 usable bins or fewer, the inversion starts at len_lin and only the
                 // inward pass runs.
-                Lread = len_lin;
+                refBin = len_lin;
             }
 
-            // The reference value at Lread seeds both passes below.
-            ExtAerosol[Lread] = extAerosolSlope0;
+            // The reference value at refBin seeds both passes below.
+            ExtAerosol[refBin] = extAerosolSlope0;
 
             /********前向反演******/
-            for (int i = Lread; i > 0; i--)
+            for (int i = refBin; i > 0; i--)
             {
                 // Inward step, with X the signal, Sm = F_Const1 and T = exp((S1 − Sm)(βm[i−1] +
                 // βm[i])·Δr): σa[i−1] = X[i−1]·T / (X[i] / (σa[i] + S1·σm[i]/Sm) + (X[i] +
@@ -1273,27 +1272,27 @@ namespace DSP
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i], out sigma3[i]);
                 re = i * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i - 1], out sigma3[i - 1]);
-                Result = (S1 - F_Const1) * (sigma3[i - 1] + sigma3[i]) * resolution;
-                ExtAerosol[i - 1] = totalABPr[i - 1] * (float)Math.Exp(Result) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) +
-                    (totalABPr[i] + totalABPr[i - 1] * (float)Math.Exp(Result)) * resolution) - S1 * sigma1[i - 1] / F_Const1;
+                exponent = (S1 - F_Const1) * (sigma3[i - 1] + sigma3[i]) * resolution;
+                ExtAerosol[i - 1] = totalABPr[i - 1] * (float)Math.Exp(exponent) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) +
+                    (totalABPr[i] + totalABPr[i - 1] * (float)Math.Exp(exponent)) * resolution) - S1 * sigma1[i - 1] / F_Const1;
 
                 // Inward values are kept non-negative.
                 ExtAerosol[i - 1] = Math.Abs(ExtAerosol[i - 1]);
             }
             /********后向反演******/
 
-            for (int i = Lread; i < len_lin; i++)
+            for (int i = refBin; i < len_lin; i++)
             {
-                // Outward step from Lread to len_lin with the matching formula, signs reversed.
+                // Outward step from refBin to len_lin with the matching formula, signs reversed.
                 // These values are not made non-negative, and bins past len_lin are not computed
                 // here.
-                Result = (S1 - F_Const1) * (sigma3[i + 1] + sigma3[i]) * resolution;
+                exponent = (S1 - F_Const1) * (sigma3[i + 1] + sigma3[i]) * resolution;
                 re = (i + 1) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i], out sigma3[i]);
                 re = (i + 2) * resolution;
                 C61(temperature, pitch, pressure, altitude, re, out sigma1[i + 1], out sigma3[i + 1]);
-                ExtAerosol[i + 1] = totalABPr[i + 1] * (float)Math.Exp(-1d * Result) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) -
-                    (totalABPr[i] + totalABPr[i + 1] * (float)Math.Exp(-1d * Result)) * resolution) - S1 * sigma1[i + 1] / F_Const1;
+                ExtAerosol[i + 1] = totalABPr[i + 1] * (float)Math.Exp(-1d * exponent) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) -
+                    (totalABPr[i] + totalABPr[i + 1] * (float)Math.Exp(-1d * exponent)) * resolution) - S1 * sigma1[i + 1] / F_Const1;
             }
 
             // Scales the whole aerosol profile by 1000 and adds the molecular part, also scaled,
@@ -1330,8 +1329,8 @@ namespace DSP
         {
             int len_lin = (int)(rMax / resolution);
             float x = 0.0f;
-            float[] sigam1 = new float[I];
-            float[] sigam3 = new float[I];
+            float[] sigma1 = new float[I];
+            float[] sigma3 = new float[I];
             cal = new float[I];
             for (int i = 0; i < len_lin - 1; i++)  //Cal变反演常数
             {
@@ -1339,16 +1338,16 @@ namespace DSP
                 for (int j = i; j < len_lin - 1; j++)
                 {
                     x = (j + 1) * resolution;
-                    C61(temperature, pitch, pressure, altitude, x, out sigam1[j], out sigam3[j]);
-                    C61(temperature, pitch, pressure, altitude, x + resolution, out sigam1[j + 1], out sigam3[j + 1]);//变成重叠分辨率
-                    cal[i] = cal[i] + (sigam1[j] + sigam1[j + 1]) / 2 * resolution;
+                    C61(temperature, pitch, pressure, altitude, x, out sigma1[j], out sigma3[j]);
+                    C61(temperature, pitch, pressure, altitude, x + resolution, out sigma1[j + 1], out sigma3[j + 1]);//变成重叠分辨率
+                    cal[i] = cal[i] + (sigma1[j] + sigma1[j + 1]) / 2 * resolution;
                 }
             }
 
             //和A＋BCA相结合
-            C61(temperature, pitch, pressure, altitude, len_lin * resolution, out sigam1[len_lin - 1], out sigam3[len_lin - 1]);
+            C61(temperature, pitch, pressure, altitude, len_lin * resolution, out sigma1[len_lin - 1], out sigma3[len_lin - 1]);
             // cal[len_lin − 1] extends cal[len_lin − 2] by one more trapezoid.
-            cal[len_lin - 1] = cal[len_lin - 2] + (sigam1[len_lin - 1] + sigam1[len_lin - 2]) / 2 * resolution;
+            cal[len_lin - 1] = cal[len_lin - 2] + (sigma1[len_lin - 1] + sigma1[len_lin - 2]) / 2 * resolution;
 
             // Past len_lin, cal[i] integrates forward from len_lin to i; cal[I − 1] stays 0.
             for (int i = len_lin; i < I - 1; i++)
@@ -1357,9 +1356,9 @@ namespace DSP
                 for (int j = len_lin; j < i; j++)
                 {
                     x = (j + 1) * resolution;
-                    C61(temperature, pitch, pressure, altitude, x, out sigam1[j], out sigam3[j]);
-                    C61(temperature, pitch, pressure, altitude, x + resolution, out sigam1[j + 1], out sigam3[j + 1]);
-                    cal[i] = cal[i] + (sigam1[j] + sigam1[j + 1]) / 2 * resolution;
+                    C61(temperature, pitch, pressure, altitude, x, out sigma1[j], out sigma3[j]);
+                    C61(temperature, pitch, pressure, altitude, x + resolution, out sigma1[j + 1], out sigma3[j + 1]);
+                    cal[i] = cal[i] + (sigma1[j] + sigma1[j + 1]) / 2 * resolution;
                 }
             }
 
@@ -1386,8 +1385,8 @@ namespace DSP
             out float AOD, float[] ExtAerosol, float[] extTotal)
         {
             AOD = 0.0f;
-            float[] sigam1 = new float[totalABPr.Length];
-            float[] sigam3 = new float[totalABPr.Length];
+            float[] sigma1 = new float[totalABPr.Length];
+            float[] sigma3 = new float[totalABPr.Length];
             float x;
 
             int len_str = (int)(rMax / resolution);//派高
@@ -1400,26 +1399,26 @@ namespace DSP
             {
                 x = (i + 1) * resolution;
                 // Molecular extinction and backscatter for every bin.
-                C61(temperature, pitch, pressure, altitude, x, out sigam1[i], out sigam3[i]);//计算大气分子的消光系数
+                C61(temperature, pitch, pressure, altitude, x, out sigma1[i], out sigma3[i]);//计算大气分子的消光系数
             }
 
-            double tempguji = 0;
+            double exponent = 0;
             ExtAerosol[len_str] = 0;
-            float ApsilAD_lidar = (float)Math.Pow(10, -5);
+            float extStep = (float)Math.Pow(10, -5);
             float D_sigmaP = 0, sigmaP = 0, sigmaP_reg = 0;
-            int cont456 = 0;
+            int passCount = 0;
 
             while (true)
             {
                 // Each pass raises the far-end aerosol extinction by 10^-5 and reruns the inward
                 // Fernald inversion from it.
-                ExtAerosol[len_str] += ApsilAD_lidar;
-                cont456++;
+                ExtAerosol[len_str] += extStep;
+                passCount++;
                 for (int i = len_str; i > 0; i--)
                 {
-                    tempguji = (S1 - F_Const1) * (sigam3[i - 1] + sigam3[i]) * resolution;
-                    ExtAerosol[i - 1] = totalABPr[i - 1] * (float)Math.Exp(tempguji) / (totalABPr[i] / (ExtAerosol[i] + sigam1[i] * S1 / F_Const1) +
-                        (totalABPr[i] + totalABPr[i - 1] * (float)Math.Exp(tempguji)) * resolution) - S1 * sigam1[i - 1] / F_Const1;
+                    exponent = (S1 - F_Const1) * (sigma3[i - 1] + sigma3[i]) * resolution;
+                    ExtAerosol[i - 1] = totalABPr[i - 1] * (float)Math.Exp(exponent) / (totalABPr[i] / (ExtAerosol[i] + sigma1[i] * S1 / F_Const1) +
+                        (totalABPr[i] + totalABPr[i - 1] * (float)Math.Exp(exponent)) * resolution) - S1 * sigma1[i - 1] / F_Const1;
 
                     // Same inward step and non-negative rule as FV.
                     ExtAerosol[i - 1] = Math.Abs(ExtAerosol[i - 1]);
@@ -1434,7 +1433,7 @@ namespace DSP
 
                 // Passes continue while that difference is at least −0.1 and no more than 1000
                 // passes have run, so the loop ends after at most 1001 passes.
-                if (D_sigmaP >= -0.1 && cont456 <= 1000)   //误差范围
+                if (D_sigmaP >= -0.1 && passCount <= 1000)   //误差范围
                 {
 
                 }
@@ -1448,7 +1447,7 @@ namespace DSP
             for (int i = 0; i < ExtAerosol.Length; i++)
             {
                 ExtAerosol[i] = ExtAerosol[i] * 1000;//消光系数含气溶胶部分，单位km-1
-                extTotal[i] = ExtAerosol[i] + sigam1[i] * 1000;//消光系数含分子+气溶胶，单位km-1
+                extTotal[i] = ExtAerosol[i] + sigma1[i] * 1000;//消光系数含分子+气溶胶，单位km-1
             }
 
             //计算AOD值
