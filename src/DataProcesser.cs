@@ -703,8 +703,8 @@ namespace DSP
             // Two passes, each finding the most negative derivative; from the second pass on, the
             // ±12 bins around the previous pick are zeroed first. A pick counts only if the
             // minimum is non-zero and it and the 3 bins either side are all negative; its height
-            // is bin·resolution·sin(pitch). A rejected pick is still kept in pick, so the next pass skips
-            // its neighbourhood.
+            // is bin·resolution·sin(pitch). A rejected pick is still kept in pick, so the next pass
+            // skips its neighbourhood.
             for (int k = 0; k < 2; k++)
             {
                 if (pick != -1)
